@@ -1,8 +1,9 @@
 /* Stand-in for Windows: the few functions of setupapi.dll, cfgmgr32.dll, kernel32.dll and advapi32.dll
    that src/Alvonix.Core.cs (Native) reaches under Mono on Linux. It is not Windows and asks no hardware:
    it serves the machine described in the text file named by WIN32_STUB_MACHINE (format in README.md),
-   read anew when a device list, the ACPI directory or the token is opened. tests/run.sh builds it and
-   places it as libsetupapi.so, libcfgmgr32.so, libkernel32.so and libadvapi32.so beside the tests.
+   read anew when a device list, the ACPI directory or the token is opened. tests/run.sh builds it as
+   libsetupapi.so beside the tests, links libcfgmgr32.so and libadvapi32.so to it (one copy, one state),
+   and preloads it, since Mono looks for kernel32.dll's functions in its own process.
    Mono's Marshal.GetLastWin32Error reads errno, so the Win32 error codes are set there. */
 #include <errno.h>
 #include <stdint.h>

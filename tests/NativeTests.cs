@@ -30,7 +30,7 @@ namespace Alvonix.Tests
             Machine(FourDevices);
             var devices = Engine.Capture().Devices;
             Assert.Equal(new[] { "00:1C.0 Alpha Bridge", "03:02.1 Zeta GPU", "未提供 Aardvark", "未提供 Beta" }, devices.Select(d => d.Bdf + " " + d.Name));
-            Device bridge = devices[0], gpu = devices[1], aardvark = devices[2], beta = devices[3];
+            Device bridge = devices[0], gpu = devices[1], beta = devices[3];
             Assert.Equal(new[] { "Gen3 · 8 GT/s · ×4", "Gen3  ×4", "8 GT/s", "Gen4 · 16 GT/s · ×16" }, new[] { gpu.Current, gpu.CurrentMain, gpu.CurrentRate, gpu.Maximum });
             Assert.Equal(new[] { "速率未提供 · ×1", "速度编码 9 · 宽度未提供", "未提供" }, new[] { bridge.Current, bridge.Maximum, beta.Current });
             Assert.Equal(new[] { "问题代码 28", "已启动", "状态未提供", "已枚举" }, devices.Select(d => d.State));
