@@ -192,7 +192,7 @@ namespace Alvonix
         {
             // Exporting during a scan could write a snapshot that the DMA query is still filling.
             if (snapshot == null || busy) return;
-            var d = new SaveFileDialog { Title = "导出完整检测报告", FileName = "ALVONIX-检测报告-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), Filter = "文本报告 (*.txt)|*.txt|结构化数据 (*.json)|*.json", InitialDirectory = "D:\\codex\\2026-11-06\\5-64-01-01-9pm-hba\\outputs", AddExtension = true };
+            var d = new SaveFileDialog { Title = "导出完整检测报告", FileName = "ALVONIX-检测报告-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), Filter = "文本报告 (*.txt)|*.txt|结构化数据 (*.json)|*.json", InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AddExtension = true };
             if (d.ShowDialog(window) != true) return;
             try {
                 // FilterIndex is 1-based, so 2 is the JSON entry. The JSON length limit is raised
