@@ -40,16 +40,16 @@ namespace Alvonix
    // The capture time is always shown in China Standard Time, whatever the machine's own zone is.
    var s=new Snapshot{Captured=TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow,"China Standard Time").ToString("yyyy-MM-dd HH:mm:ss")+" (UTC+08:00)",Admin=IsAdmin(),Cpu="处理器信息未提供",Os=Environment.OSVersion.ToString()};
    try{s.Cpu=Wmi("Win32_Processor","Name").Trim();s.Os=Wmi("Win32_OperatingSystem","Caption");}catch(Exception e){s.Errors.Add("WMI："+e.Message);}
-   bool amd=s.Cpu.IndexOf("AMD",StringComparison.OrdinalIgnoreCase)>=0,intel=s.Cpu.IndexOf("Intel",StringComparison.OrdinalIgnoreCase)>=0;string svm="无法确认",fw="无法确认",ev="";
+   bool amd=s.Cpu.IndexOf("AMD",StringComparison.OrdinalIgnoreCase)>=0,intel=s.Cpu.IndexOf("Intel",StringComparison.OrdinalIgnoreCase)>=0;string support="无法确认",fw="无法确认",ev="";
    // When a hypervisor is running, the CPU feature bits seen by Windows can read false, so
    // HypervisorPresent is reported in place of "not supported" or "not enabled" instead of
    // concluding that firmware virtualization is off.
-   try{var m=Wmi("Win32_Processor","VMMonitorModeExtensions");var enabled=Wmi("Win32_Processor","VirtualizationFirmwareEnabled");var hv=Wmi("Win32_ComputerSystem","HypervisorPresent");svm=m=="True"?"支持":hv=="True"?"Hypervisor 运行中":"系统未报告支持";fw=enabled=="True"||Native.IsProcessorFeaturePresent(21)?"已启用":hv=="True"?"Hypervisor 运行中":"未报告启用";ev="WMI VMMonitorModeExtensions="+m+"；VirtualizationFirmwareEnabled="+enabled+"；HypervisorPresent="+hv+"；PF_VIRT_FIRMWARE_ENABLED="+Native.IsProcessorFeaturePresent(21)+"。Hypervisor 存在时，不以特性位为 false 推断固件关闭。";}catch(Exception e){ev="查询失败："+e.Message;s.Errors.Add(ev);}
+   try{var m=Wmi("Win32_Processor","VMMonitorModeExtensions");var enabled=Wmi("Win32_Processor","VirtualizationFirmwareEnabled");var hv=Wmi("Win32_ComputerSystem","HypervisorPresent");support=m=="True"?"支持":hv=="True"?"Hypervisor 运行中":"系统未报告支持";fw=enabled=="True"||Native.IsProcessorFeaturePresent(21)?"已启用":hv=="True"?"Hypervisor 运行中":"未报告启用";ev="WMI VMMonitorModeExtensions="+m+"；VirtualizationFirmwareEnabled="+enabled+"；HypervisorPresent="+hv+"；PF_VIRT_FIRMWARE_ENABLED="+Native.IsProcessorFeaturePresent(21)+"。Hypervisor 存在时，不以特性位为 false 推断固件关闭。";}catch(Exception e){ev="查询失败："+e.Message;s.Errors.Add(ev);}
    // The same virtualization result fills both vendor rows. Only the row matching the CPU vendor
    // string shows it; the other row says it does not apply, and an unknown vendor gives "无法确认" in
    // both rows.
-   s.Checks.Add(new Check("AMD SVM / AMD-V",amd?svm:intel?"不适用":"无法确认",ev,amd&&svm=="支持"?"good":"neutral"));
-   s.Checks.Add(new Check("Intel VMX / VT-x",intel?svm:amd?"不适用":"无法确认",ev,intel&&svm=="支持"?"good":"neutral"));
+   s.Checks.Add(new Check("AMD SVM / AMD-V",amd?support:intel?"不适用":"无法确认",ev,amd&&support=="支持"?"good":"neutral"));
+   s.Checks.Add(new Check("Intel VMX / VT-x",intel?support:amd?"不适用":"无法确认",ev,intel&&support=="支持"?"good":"neutral"));
    s.Checks.Add(new Check("虚拟化固件状态",fw,ev,fw=="已启用"?"good":"neutral"));
    string acpi;
    try{acpi=Native.AcpiEvidence();s.Checks.Add(new Check("IOMMU / VT-d","无法确认启用",acpi+"。ACPI DMAR/IVRS 只能作为能力线索，不能据此确认启用状态。"));}
@@ -148,9 +148,9 @@ namespace Alvonix
 // value give the device and the low 16 bits give the function. For example, bus 3 with 0x00020001
 // becomes "03:02.1". If either value is missing the address shows as "未提供", so those rows sort
 // together.
-var dev=Num(Reg(set,ref info,0x15));var fun=Num(Reg(set,ref info,0x1C));var s=dev.HasValue&&fun.HasValue?dev.Value.ToString("X2")+":"+((fun.Value>>16).ToString("X2"))+"."+(fun.Value&0xFFFF):"未提供";var name=Text(Reg(set,ref info,0x0C));if(name=="未提供")name=Text(Reg(set,ref info,0x00));uint parent;string label="未提供";if(CM_Get_Parent(out parent,info.DevInst,0)==0){var pb=new System.Text.StringBuilder(4096);if(CM_Get_Device_ID(parent,pb,pb.Capacity,0)==0)label=pb.ToString();}list.Add(new Device{Name=name,InstanceId=id.ToString(),Bdf=s,
+var bus=Num(Reg(set,ref info,0x15));var address=Num(Reg(set,ref info,0x1C));var bdf=bus.HasValue&&address.HasValue?bus.Value.ToString("X2")+":"+((address.Value>>16).ToString("X2"))+"."+(address.Value&0xFFFF):"未提供";var name=Text(Reg(set,ref info,0x0C));if(name=="未提供")name=Text(Reg(set,ref info,0x00));uint parent;string parentId="未提供";if(CM_Get_Parent(out parent,info.DevInst,0)==0){var pb=new System.Text.StringBuilder(4096);if(CM_Get_Device_ID(parent,pb,pb.Capacity,0)==0)parentId=pb.ToString();}list.Add(new Device{Name=name,InstanceId=id.ToString(),Bdf=bdf,
           Current=Speed(Link(set,ref info,9),Link(set,ref info,10)),Maximum=Speed(Link(set,ref info,11),Link(set,ref info,12)),
-          State=cr!=0?"状态未提供":pr!=0?"问题代码 "+pr:(st&0x08)!=0?"已启动":"已枚举",Status=st,Problem=pr,Location=Text(Reg(set,ref info,0x0D)),Paths=Text(Reg(set,ref info,0x23)),HardwareIds=Text(Reg(set,ref info,0x01)),Parent=label});}}
+          State=cr!=0?"状态未提供":pr!=0?"问题代码 "+pr:(st&0x08)!=0?"已启动":"已枚举",Status=st,Problem=pr,Location=Text(Reg(set,ref info,0x0D)),Paths=Text(Reg(set,ref info,0x23)),HardwareIds=Text(Reg(set,ref info,0x01)),Parent=parentId});}}
     finally{SetupDiDestroyDeviceInfoList(set);}return list.OrderBy(d=>d.Bdf).ThenBy(d=>d.Name).ToList();}
   /// <summary>
   /// The directory is a packed list of 4-byte ASCII table signatures. The first call returns the
