@@ -4,9 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -51,7 +49,7 @@ namespace Alvonix
                     // marks an incomplete capture. 1 comes from the startup catch below.
                     return s.Devices.Count > 0 && s.Checks.Count == 8 ? 0 : 2;
                 }
-                var app = new Application { };
+                var app = new Application();
                 // UI exceptions are shown and marked handled, so one failed action does not end
                 // the process.
                 app.DispatcherUnhandledException += (o, e) => { MessageBox.Show("操作未完成：" + e.Exception.Message, "ALVONIX", MessageBoxButton.OK, MessageBoxImage.Warning); e.Handled = true; };
@@ -112,7 +110,7 @@ namespace Alvonix
             Find<TextBlock>("StatusText").Text = "正在查询本机设备与环境…";
             Find<ProgressBar>("ScanProgress").IsIndeterminate = true;
             try {
-                snapshot = await Task.Run(delegate { return Engine.Capture(); });
+                snapshot = await Task.Run(() => Engine.Capture());
                 // The window can close while the background capture runs, and its controls must
                 // not be touched after that, so every await is followed by this check.
                 if (closed) return;
@@ -121,7 +119,7 @@ namespace Alvonix
                 // The slower DMA query fills in the same snapshot after the device list is already
                 // shown, so the UI is refreshed twice and the second pass replaces the interim
                 // check values.
-                await Task.Run(new Action(delegate { Engine.CaptureDma(snapshot); }));
+                await Task.Run(() => Engine.CaptureDma(snapshot));
                 if (closed) return;
                 Refresh();
                 Find<TextBlock>("StatusText").Text = snapshot.Errors.Count == 0 ? "检测完成 · 所有查询仅用于读取" : "检测完成 · " + snapshot.Errors.Count + " 项查询未完整完成，详情见报告";
@@ -169,7 +167,7 @@ namespace Alvonix
             else Details();
             // Deferred to Loaded priority so the grid has generated rows for the new ItemsSource
             // before it scrolls to the selection.
-            grid.Dispatcher.BeginInvoke(new Action(delegate { grid.UpdateLayout(); if (grid.SelectedItem != null) grid.ScrollIntoView(grid.SelectedItem); }), System.Windows.Threading.DispatcherPriority.Loaded);
+            grid.Dispatcher.BeginInvoke(new Action(() => { grid.UpdateLayout(); if (grid.SelectedItem != null) grid.ScrollIntoView(grid.SelectedItem); }), System.Windows.Threading.DispatcherPriority.Loaded);
         }
 
         string DetailText(Device d)
